@@ -14,7 +14,8 @@ public interface ITranslationEngine {
     IReadOnlyList<ITranslationRule> Rules { get; }
 
     /// <summary>
-    /// Runs the rules in ascending priority order and returns the resulting target message.
+    /// Runs the rules in ascending priority order and returns the resulting target message,
+    /// or null when no rule matches.
     /// </summary>
-    Task<ConversionMessage> TranslateAsync(ConversionMessage message, CancellationToken cancellationToken = default);
+    Task<ConversionMessage?> TranslateAsync(ConversionMessage message, CancellationToken cancellationToken = default);
 }
