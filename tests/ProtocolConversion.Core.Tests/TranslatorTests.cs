@@ -24,17 +24,25 @@ public sealed class TranslatorTests
         Assert.False(moved.Headers.ContainsKey("unit"));
         Assert.Equal("7", moved.Headers["ID"]);
         Assert.Equal(2, source.Headers.Count);
+
+        var swapped = await new HeaderMappingTranslator(
+            new Dictionary<string, string> { ["unit"] = "id", ["id"] = "unit" }, removeSourceHeaders: true).TranslateAsync(source);
+        Assert.Equal("7", swapped.Headers["unit"]);
+        Assert.Equal("u1", swapped.Headers["id"]);
     }
 
     [Theory]
-    [InlineData(false, """{"a":{"b":1},"items":[{"id":"x"},{"id":"y"}],"tags":["t",null,"y"],"flat":1}""")]
-    [InlineData(true, """{"a":{},"items":[{"id":"x"},{}],"tags":["t",null,"y"],"flat":1}""")]
+    [InlineData(false, """{"a":{"b":1},"items":[{"id":"x"},{"id":"y"}],"tags":["t",null,"y"],"p":"Q","q":"P","flat":1,"grid":[null,["x"]]}""")]
+    [InlineData(true, """{"a":{},"items":[{},{}],"tags":["t",null,"y"],"q":"P","flat":1,"grid":[null,["x"]],"p":"Q"}""")]
     public async Task JsonFieldMappingTranslator_moves_nested_and_indexed_paths(bool removeSourceFields, string expected)
     {
         var translator = new JsonFieldMappingTranslator(
-            new Dictionary<string, string> { ["a.b"] = "flat", ["items[1].id"] = "tags[2]" },
+            new Dictionary<string, string>
+            {
+                ["a.b"] = "flat", ["items[1].id"] = "tags[2]", ["items[0].id"] = "grid[1][0]", ["p"] = "q", ["q"] = "p",
+            },
             removeSourceFields);
-        var source = new ConversionMessage { Payload = """{"a":{"b":1},"items":[{"id":"x"},{"id":"y"}],"tags":["t"]}"""u8.ToArray() };
+        var source = new ConversionMessage { Payload = """{"a":{"b":1},"items":[{"id":"x"},{"id":"y"}],"tags":["t"],"p":"P","q":"Q"}"""u8.ToArray() };
 
         var target = await translator.TranslateAsync(source);
 

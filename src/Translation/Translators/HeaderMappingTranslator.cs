@@ -43,6 +43,7 @@ public sealed class HeaderMappingTranslator : IMessageTranslator
         CancellationToken cancellationToken = default)
     {
         var target = source.Clone();
+        var written = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
 
         // Mappings apply in dictionary order. Each reads from the untouched source, so chained
         // renames such as a->b, b->c use the original b, not the newly written one.
@@ -56,12 +57,16 @@ public sealed class HeaderMappingTranslator : IMessageTranslator
             target.SetHeader(targetName, value);
 
             // Skipping removal when names match case-insensitively stops a pure case change, such
-            // as "id"->"ID", from deleting the header just written.
+            // as "id"->"ID", from deleting the header just written; skipping names that an earlier
+            // mapping wrote keeps overlapping mappings, such as a swap, from losing that value.
             if (_removeSourceHeaders &&
-                !string.Equals(sourceName, targetName, StringComparison.OrdinalIgnoreCase))
+                !string.Equals(sourceName, targetName, StringComparison.OrdinalIgnoreCase) &&
+                !written.Contains(sourceName))
             {
                 target.Headers.Remove(sourceName);
             }
+
+            written.Add(targetName);
         }
 
         return Task.FromResult(target);

@@ -64,25 +64,31 @@ public sealed class JsonFieldMappingTranslator : IMessageTranslator
                 $"翻译器 \"{_name}\" 需要 JSON 负载，但解析失败：{ex.Message}", ex);
         }
 
+        // Values are read from an untouched copy, so overlapping mappings such as a swap each see
+        // the source value rather than one an earlier mapping wrote.
+        var original = root.DeepClone();
+        var written = new HashSet<string>(StringComparer.Ordinal);
         foreach (var (sourcePath, targetPath) in _fieldMappings)
         {
             // Each value is deep-cloned because a JsonNode can have only one parent. Without the
             // clone, Set would throw since the node still belongs to its source location. JSON
             // null values are skipped like missing ones.
-            var value = JsonPath.Get(root, sourcePath)?.DeepClone();
+            var value = JsonPath.Get(original, sourcePath)?.DeepClone();
             if (value is null)
             {
                 continue;
             }
 
             JsonPath.Set(root, targetPath, value);
-            if (_removeSourceFields)
+            if (_removeSourceFields && !written.Contains(sourcePath))
             {
                 // Removal happens after the write, so mapping a path to itself with removal on
                 // deletes the field. When the target is nested under the source, the new value is
-                // removed along with it.
+                // removed along with it. A path an earlier mapping wrote is kept.
                 JsonPath.Remove(root, sourcePath);
             }
+
+            written.Add(targetPath);
         }
 
         // The payload is always re-serialised compactly, so original whitespace and formatting are
@@ -135,7 +141,7 @@ public static class JsonPath
         var current = root;
         for (var i = 0; i < segments.Count - 1; i++)
         {
-            current = DescendOrCreate(current, segments[i]);
+            current = DescendOrCreate(current, segments[i], segments[i + 1]);
         }
 
         var terminator = segments[^1];
@@ -189,8 +195,11 @@ public static class JsonPath
         }
     }
 
-    private static JsonNode DescendOrCreate(JsonNode current, Segment segment)
+    private static JsonNode DescendOrCreate(JsonNode current, Segment segment, Segment next)
     {
+        // A missing node becomes an array when the next segment is an index, else an object.
+        JsonNode Create() => next.Index is null ? new JsonObject() : new JsonArray();
+
         if (segment.Index is { } index)
         {
             if (current is not JsonArray array)
@@ -203,9 +212,7 @@ public static class JsonPath
                 array.Add(null);
             }
 
-            // A missing or null slot becomes a new object, even if the next segment is an index.
-            // In that case the following step throws because the parent is not an array.
-            return array[index] ??= new JsonObject();
+            return array[index] ??= Create();
         }
 
         if (current is not JsonObject obj)
@@ -220,7 +227,7 @@ public static class JsonPath
             return child;
         }
 
-        var created = new JsonObject();
+        var created = Create();
         obj[segment.Name!] = created;
         return created;
     }
