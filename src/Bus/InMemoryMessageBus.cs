@@ -67,8 +67,7 @@ public sealed class InMemoryMessageBus : IMessageBus {
             list.Add(subscription);
         }
 
-        System.IAsyncDisposable disposable = subscription;
-        return Task.FromResult(disposable);
+        return Task.FromResult<System.IAsyncDisposable>(subscription);
     }
 
     private async Task InvokeAsync(Subscription subscription, string topic, ConversionMessage message, CancellationToken cancellationToken) {
