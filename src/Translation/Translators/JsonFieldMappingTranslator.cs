@@ -144,13 +144,13 @@ public static class JsonPath
             current = DescendOrCreate(current, segments[i], segments[i + 1]);
         }
 
-        var terminator = segments[^1];
+        var last = segments[^1];
         switch (current)
         {
-            case JsonObject obj when terminator.Name is { } name:
+            case JsonObject obj when last.Name is { } name:
                 obj[name] = value;
                 break;
-            case JsonArray array when terminator.Index is { } index:
+            case JsonArray array when last.Index is { } index:
                 // The array is padded with nulls up to the index. For example, writing [3] into a
                 // two-element array produces [a, b, null, value].
                 while (array.Count <= index)
@@ -181,13 +181,13 @@ public static class JsonPath
             ? root
             : Get(root, string.Join('.', segments.Take(segments.Count - 1)));
 
-        var terminator = segments[^1];
+        var last = segments[^1];
         switch (parent)
         {
-            case JsonObject obj when terminator.Name is { } name:
+            case JsonObject obj when last.Name is { } name:
                 obj.Remove(name);
                 break;
-            case JsonArray array when terminator.Index is { } index && index < array.Count:
+            case JsonArray array when last.Index is { } index && index < array.Count:
                 // Array elements are nulled rather than removed, so the indices of later elements
                 // do not shift.
                 array[index] = null;
@@ -270,8 +270,7 @@ public static class JsonPath
                     throw new ArgumentException($"JSON 路径 \"{path}\" 的数组下标缺少右括号。");
                 }
 
-                var begin = index + 1;
-                var span = remaining[begin..(index + close)];
+                var span = remaining[(index + 1)..(index + close)];
                 if (!int.TryParse(span, out var arrayIndex) || arrayIndex < 0)
                 {
                     throw new ArgumentException($"JSON 路径 \"{path}\" 的数组下标 \"{span}\" 无效。");
@@ -282,17 +281,16 @@ public static class JsonPath
                 continue;
             }
 
-            var dot = index;
+            var end = index;
             // A name runs until the next '.' or '['. Consecutive dots produce no empty segment,
             // since the dot branch just skips them.
-            while (dot < remaining.Length && remaining[dot] is not ('.' or '['))
+            while (end < remaining.Length && remaining[end] is not ('.' or '['))
             {
-                dot++;
+                end++;
             }
 
-            var nameEnd = dot;
-            segments.Add(new Segment(remaining[index..nameEnd].ToString(), null));
-            index = dot;
+            segments.Add(new Segment(remaining[index..end].ToString(), null));
+            index = end;
         }
 
         return segments;
